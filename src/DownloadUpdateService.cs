@@ -90,7 +90,7 @@ namespace OBRODOR.Updates
 
         private void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            this.DialogResult = DialogResult.OK;
+            this.DialogResult = e.Error == null && !e.Cancelled ? DialogResult.OK : DialogResult.Cancel;
             this.Close();
         }
 
@@ -124,7 +124,7 @@ namespace OBRODOR.Updates
                 {
 
 
-                    using (Stream localStream = new FileStream(Path, FileMode.Create, FileAccess.Write, FileShare.None))
+                    using (Stream localStream = new FileStream(Path, FileMode.Create, FileAccess.Write, FileShare.Delete))
                     {
 
                         int bytesRead = 0;

@@ -116,15 +116,17 @@ namespace OBRODOR.Updates.Tests
         }
 
         [Fact]
-        public void DownloadWritesServedBytesAndEndsOk()
+        public void DownloadWritesServedBytesAndEndsOkOnlyWhenItSucceeds()
         {
             byte[] body = Enumerable.Range(0, 300000).Select(i => (byte)(i * 7)).ToArray();
             string path = Path.GetTempFileName();
             using (TestServer server = new TestServer(body, 0))
             {
-                DialogResult result = OnThread(() => new FileDownloadForm(server.Url, path).ShowDialog());
+                // The second download can't create its file; under Mono both dialogs must share one thread.
+                string missingFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "file.bin");
+                DialogResult[] results = OnThread(() => new[] { new FileDownloadForm(server.Url, path).ShowDialog(), new FileDownloadForm(server.Url, missingFolder).ShowDialog() });
 
-                Assert.Equal(DialogResult.OK, result);
+                Assert.Equal(new[] { DialogResult.OK, DialogResult.Cancel }, results);
                 Assert.Equal(body, File.ReadAllBytes(path));
             }
             File.Delete(path);
