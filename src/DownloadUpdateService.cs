@@ -108,10 +108,7 @@ namespace OBRODOR.Updates
 
         private void worker_DoWork(object sender, DoWorkEventArgs e)
         {
-            Uri Website = new Uri(DownloadPath);
-
-
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Website);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(DownloadPath));
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
             response.Close();
 
@@ -135,12 +132,10 @@ namespace OBRODOR.Updates
 
                             localStream.Write(buffer, 0, bytesRead);
                             writtenSize += bytesRead;
-                            double length2 = writtenSize;
-                            double length3 = length;
                             int percentComplete = 0;
-                            if (length3 > 0)
+                            if (length > 0)
                             {
-                                double result = length2 / length3;
+                                double result = (double)writtenSize / length;
                                 percentComplete = (int)Math.Min(result * 100, 100);
                             }
 
