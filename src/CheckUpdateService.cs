@@ -54,7 +54,7 @@ namespace OBRODOR.Updates
             UpdateCheckWorkerDelegate worker = UpdateCheckWorker;
 
 
-            worker.BeginInvoke(key, version, productId, krs, showErrorMessage, new AsyncCallback(MyCallbackMethod), worker);
+            worker.BeginInvoke(key, version, productId, krs, showErrorMessage, new AsyncCallback(UpdateCheckWorkerCallback), worker);
 
             return result;
         }
@@ -80,7 +80,7 @@ namespace OBRODOR.Updates
             return result;
         }
 
-        private void MyCallbackMethod(IAsyncResult iar)
+        private void UpdateCheckWorkerCallback(IAsyncResult iar)
         {
 
             try
